@@ -1,0 +1,8 @@
+namespace DradeVik.Melrilin
+{
+    public enum ManualInputFlag : byte
+    {
+        ManualEntries = 1,
+        NoEntry = 0
+    }
+}

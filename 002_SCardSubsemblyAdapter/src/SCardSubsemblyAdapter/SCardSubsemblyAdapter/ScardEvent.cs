@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+
+using Subsembly.SmartCard;
+using DradeVik.Melrilin.Logger;
+
+
+namespace DradeVik.Melrilin.Scard
+{
+    public class ScardEventArgs : EventArgs
+    {
+        readonly ScardServer server;
+        readonly int device;
+        readonly ScStatus status;
+        internal ScardEventArgs(ScardServer server, int device, ScStatus status)
+        {
+           this.server = server;
+           this.device = device;
+           this.status = status;
+        }
+        public string CardStatusText()
+        {
+            if ((int)status <= 160)
+                return String.Format("Status (Device {0}): {1}", device % 255, status);
+            return null;
+        }
+        /// <summary>
+        /// name of card terminal which triggered the event; if operation not activated, name might be null
+        /// in this case you can ask the server to return the last characterization
+        /// </summary>
+        public string CurrentCardTerminalName { get { return server.CurrentCardTerminalName; } }
+        internal ScardServer Server { get { return server; } }
+        internal int Device { get { return device; } }
+        public ScStatus Status { get { return status; } }
+    }
+    public class ScardHandler
+    {
+        static readonly ScardHandler theOneHandler = new ScardHandler();
+
+        public static ScardHandler getInstance()
+        {
+            return theOneHandler;
+        }
+        private ScardHandler() { }
+        ScardEventHandler scardevent;
+        public event ScardEventHandler ScardEvent
+        {
+            add { ScardEventHandler handler; ScardEventHandler assumed;
+                do
+                {
+                    handler = scardevent;
+                    ScardEventHandler prev = (ScardEventHandler)Delegate.Combine((Delegate)handler, (Delegate)value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, prev, handler);
+                }
+                while (assumed != handler);   // until exchanged successful
+            }
+            remove { ScardEventHandler handler; ScardEventHandler assumed;
+                do
+                {
+                    handler = scardevent;
+                    ScardEventHandler prev = (ScardEventHandler)Delegate.Remove((Delegate)handler, (Delegate)value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, prev, handler);
+                }
+               while (assumed != handler);              // until exchanged successful
+            }
+        }
+        ScardNewCardEventHandler scardnew;
+        public event ScardNewCardEventHandler ScardNewCardEvent
+        {
+            add { ScardNewCardEventHandler handler; ScardNewCardEventHandler assumed;
+                do
+                {
+                    handler = scardnew;
+                    ScardNewCardEventHandler prev = (ScardNewCardEventHandler)Delegate.Combine((Delegate)handler, (Delegate)value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, prev, handler);
+                }
+                while (assumed != handler);   // until exchanged successful
+            }
+            remove { ScardNewCardEventHandler handler; ScardNewCardEventHandler assumed;
+                do
+                {
+                    handler = scardnew;
+                    ScardNewCardEventHandler prev = (ScardNewCardEventHandler)Delegate.Remove((Delegate)handler, (Delegate)value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, prev, handler);
+                }
+                while (assumed != handler);   // until exchanged successful
+            }
+        }
+        internal void Notify(object sender, ScardEventArgs e)
+        {
+            if (scardevent != null)
+                scardevent(sender, e);
+            if (e.Status == ScStatus.Active)
+            {
+                if (scardnew != null)                   // do not slow it down
+                    scardnew.BeginInvoke(sender, e, null, null);
+            }
+        }
+    }
+    class ScardDrain
+    {
+        internal ScardDrain()
+        {
+            ScardHandler.getInstance().ScardEvent += new ScardEventHandler(ScardEventOccured);
+        }
+        internal void ScardEventOccured(object sender, ScardEventArgs e)
+        {
+            Console.WriteLine("ScardEvent Device {0}, Status {1}", e.Device, e.Status);
+        }
+    }
+}
