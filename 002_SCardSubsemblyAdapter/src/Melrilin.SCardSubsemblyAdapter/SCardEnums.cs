@@ -197,5 +197,7 @@ namespace DradeVik.Melrilin.Scard
         Apps_KVK_Gultigkeit,
         Apps_KVK_CheckSumme,
         #endregion appls
+        Wnd_Register,
+        Wnd_Release,
     }
 }
