@@ -322,7 +322,7 @@ namespace Dradevik.Melrilin.ReaderLight
         {
             try
             {
-                card.ReadFileSigned(fid, minsize, maxsize, skipsign);
+                if (card.ReadFileSigned(fid, minsize, maxsize, skipsign) < 0) return false;
             }
             catch (Exception e)
             {
