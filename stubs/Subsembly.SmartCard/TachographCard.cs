@@ -31,7 +31,6 @@ namespace Subsembly.SmartCard
         internal void Reset()
         {
             current = null;
-            hash = null;
         }
 
         internal CardResponseAPDU Answer(CardCommandAPDU cmd)
