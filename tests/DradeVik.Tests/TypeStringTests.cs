@@ -51,6 +51,15 @@ namespace DradeVik.Tests
         }
 
         [Fact]
+        public void WritesNumbersWithinTheirField()
+        {
+            byte[] buffer = Bytes.H("FF FF FF FF FF FF FF FF");
+            BsUtil.Write(0x1234u, buffer, 1, 2);
+            BsUtil.Write(0x56789Aul, buffer, 4, 3);
+            Assert.Equal(Bytes.H("FF 12 34 FF 56 78 9A FF"), buffer);
+        }
+
+        [Fact]
         public void ChecksReferenceValues()
         {
             BsBufferItem b = Bytes.Of(Bytes.H("12 34 00 00 00 00 00 00 00 2A 07"));

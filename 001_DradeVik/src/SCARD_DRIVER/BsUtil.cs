@@ -24,7 +24,7 @@ namespace DradeVik.Melrilin {
 
         public static void Write (uint val, byte [] buffer,int pos, int size) {
             Array.Clear (buffer,pos,size);
-            for (int i = pos + Math.Min(size,3); i >=pos ; --i) {
+            for (int i = pos + Math.Min(size,4) - 1; i >=pos ; --i) {
                 buffer[i] = (byte) (val & 0xff);
                 val = val >> 8;
             }
@@ -79,7 +79,7 @@ namespace DradeVik.Melrilin {
 
         public static void Write (ulong val, byte [] buffer,int pos, int size) {
             Array.Clear (buffer,pos,size);
-            for (int i = pos + Math.Min(size,7); i >=pos ; --i) {
+            for (int i = pos + Math.Min(size,8) - 1; i >=pos ; --i) {
                 buffer[i] = (byte) (val & 0xff);
                 val = val >> 8;
             }
