@@ -350,6 +350,7 @@ namespace Dradevik.Melrilin.ReaderLight
     /// <summary>
     /// Card reader exception class
     /// </summary>
+    [Serializable]
     public class ReaderException : ParserException
     {
         public ReaderException(int messageNbr, string message)
@@ -362,7 +363,8 @@ namespace Dradevik.Melrilin.ReaderLight
             : base(message) { }
         public ReaderException(string message, Exception inner)
             : base(message, inner) { }
-        protected ReaderException(SerializationInfo info, StreamingContext context) { }
+        protected ReaderException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
     }
 
 }

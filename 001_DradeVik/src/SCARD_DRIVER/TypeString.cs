@@ -49,7 +49,7 @@ namespace DradeVik.Melrilin {
             return s.Replace("\f","\\f").Replace("\n","\\n").Replace("\r","\\r").Replace("\v","\\v").Replace("\0","");
         }
         protected string CsvText() {
-            return encoding.GetString(Buffer, Start, Length).Replace(";", ";"); 
+            return encoding.GetString(Buffer, Start, Length).Replace(";", "\\;"); 
         }
 
         protected string StringText() {
