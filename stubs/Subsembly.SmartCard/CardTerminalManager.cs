@@ -50,6 +50,15 @@ namespace Subsembly.SmartCard
         /// <param name="path">card image</param>
         public void InsertCard(string path)
         {
+            InsertCard(path, 0);
+        }
+
+        /// <summary>
+        /// put a card into the slot that answers only after the given count of failed acquires
+        /// </summary>
+        public void InsertCard(string path, int failingAcquires)
+        {
+            slot.FailingAcquires = failingAcquires;
             slot.Card = new TachographCard(File.ReadAllBytes(path));
             if (CardInsertedEvent != null)
                 CardInsertedEvent(this, new CardTerminalEventArgs(slot));

@@ -22,6 +22,8 @@ namespace Subsembly.SmartCard
         readonly string name;
         readonly int number;
         internal volatile TachographCard Card;
+        /// <summary>acquires that fail before a card just put in answers, as on a slow terminal</summary>
+        internal int FailingAcquires;
 
         internal CardTerminalSlot(string name, int number)
         {
@@ -43,6 +45,11 @@ namespace Subsembly.SmartCard
                 result = CardActivationResult.NoCard;
             else if (cardType != CardTypes.ISO_7816_CARD)
                 result = CardActivationResult.UnsupportedCard;
+            else if (FailingAcquires > 0)
+            {
+                FailingAcquires--;
+                result = CardActivationResult.NoCard;
+            }
             else
             {
                 result = CardActivationResult.Success;

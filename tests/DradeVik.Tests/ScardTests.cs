@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using DradeVik.Melrilin.Scard;
 using Subsembly.SmartCard;
 using Xunit;
@@ -25,13 +26,20 @@ namespace DradeVik.Tests
         public void SignalsCardEventsAndStatus()
         {
             List<ScardEventArgs> events = new List<ScardEventArgs>();
-            ScardEventHandler handler = (sender, e) => events.Add(e);
+            List<string> terminalNames = new List<string>();
+            ScardEventHandler handler = (sender, e) => { events.Add(e); terminalNames.Add(e.CurrentCardTerminalName); };
+            // each subscriber to the new card event hears of it
+            CountdownEvent newCardHeard = new CountdownEvent(2);
+            ScardNewCardEventHandler newCard = (sender, e) => newCardHeard.Signal();
             ScardHandler.getInstance().ScardEvent += handler;
+            ScardHandler.getInstance().ScardNewCardEvent += newCard;
+            ScardHandler.getInstance().ScardNewCardEvent += newCard;
             try
             {
                 Assert.Equal(1, server.CardTerminalSlotCount);
                 CardTerminalManager.Singleton.InsertCard(card.Write());
                 Assert.True(server.HasValidCard());
+                Assert.True(newCardHeard.Wait(5000));
                 Assert.True(server.ResetCard());
 
                 server.ResetStatistics();
@@ -49,9 +57,20 @@ namespace DradeVik.Tests
             finally
             {
                 ScardHandler.getInstance().ScardEvent -= handler;
+                ScardHandler.getInstance().ScardNewCardEvent -= newCard;
+                ScardHandler.getInstance().ScardNewCardEvent -= newCard;
             }
             Assert.Equal(new[] { ScStatus.Active, ScStatus.Error, ScStatus.Wait }, events.Select(e => e.Status).ToArray());
+            Assert.Equal(new[] { "Stand-in Card Terminal", "Stand-in Card Terminal", "" }, terminalNames);
             Assert.Equal("Status (Device 0): Active", events[0].CardStatusText());
+        }
+
+        [Fact]
+        public void AcquiresCardThatAnswersOnTheRetry()
+        {
+            CardTerminalManager.Singleton.InsertCard(card.Write(), 1);
+            Assert.True(server.HasValidCard());
+            Assert.True(new ScardCard(server).SelectAID(tachographAid));
         }
 
         [Fact]

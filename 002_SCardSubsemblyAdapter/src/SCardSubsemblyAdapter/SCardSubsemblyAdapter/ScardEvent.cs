@@ -88,12 +88,15 @@ namespace DradeVik.Melrilin.Scard
         }
         internal void Notify(object sender, ScardEventArgs e)
         {
-            if (scardevent != null)
-                scardevent(sender, e);
+            ScardEventHandler cardevent = scardevent;
+            if (cardevent != null)
+                cardevent(sender, e);
             if (e.Status == ScStatus.Active)
             {
-                if (scardnew != null)                   // do not slow it down
-                    scardnew.BeginInvoke(sender, e, null, null);
+                ScardNewCardEventHandler cardnew = scardnew;
+                if (cardnew != null)                    // do not slow it down
+                    foreach (ScardNewCardEventHandler one in cardnew.GetInvocationList())
+                        one.BeginInvoke(sender, e, null, null);
             }
         }
     }

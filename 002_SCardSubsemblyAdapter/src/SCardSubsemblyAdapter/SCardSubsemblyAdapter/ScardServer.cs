@@ -65,7 +65,7 @@ namespace DradeVik.Melrilin.Scard
         public string CurrentCardTerminalName
         {
             get {
-                    if (_aCard.Slot != null && _aCard.Slot.CardTerminalName != null)
+                    if (_aCard != null && _aCard.Slot != null && _aCard.Slot.CardTerminalName != null)
                         return _aCard.Slot.CardTerminalName;
                     return "";
                 }
@@ -98,7 +98,7 @@ namespace DradeVik.Melrilin.Scard
                     {
                         System.Threading.Thread.Sleep(1000);
                        
-                        if (aEventArgs.Slot.AcquireCard(cardtype, out status) == null)
+                        if ((_aCard = aEventArgs.Slot.AcquireCard(cardtype, out status)) == null)
                             Console.WriteLine("nocard\n");
                         if (status == 0)
                             break;
