@@ -203,6 +203,7 @@ namespace DradeVik.Melrilin.Scard
             catch (Exception ex)
             {
                 buffer.Position = headerpos;
+                buffer.SetLength(headerpos);
                 throw ex;
             }
             //set data lenght
@@ -221,6 +222,7 @@ namespace DradeVik.Melrilin.Scard
                 {
                     txt = String.Format("SCardFileRead get Signature error SW1:{0} SW2:{1}", sig.Data[0].ToString("X"), sig.Data[1].ToString("X"));
                     log.Error(txt);
+                    buffer.SetLength(headerpos);
                     throw new ApplicationException(txt);
                 }
                 buffer.WriteByte((byte)(fid >> 8));
