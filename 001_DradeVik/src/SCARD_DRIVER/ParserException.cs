@@ -51,16 +51,6 @@ namespace DradeVik.Melrilin
 		// A constructor is needed for serialization when an exception propagates
 		// from a remoting server to the client.
         protected ParserException(SerializationInfo info, StreamingContext context)
-            : base(info, context) {
-            this.MessageNbr = info.GetInt32("MessageNbr");
-            this.Args = (object[])info.GetValue("Args", typeof(object[]));
-        }
-
-        [SecurityPermission(SecurityAction.Demand, SerializationFormatter = true)]
-        public override void GetObjectData(SerializationInfo info, StreamingContext context) {
-            base.GetObjectData(info, context);
-            info.AddValue("MessageNbr", this.MessageNbr);
-            info.AddValue("Args", this.Args);
-        }
+            : base(info, context) {}
     }
 }
