@@ -6,7 +6,6 @@ using System.IO;
 	internal class Trace 
 	{
         private static string _traceFolder;
-        private static string _traceFile;
         private static DateTime _lastTime;
         private static bool _enabled = false;
         private static bool _init = false;

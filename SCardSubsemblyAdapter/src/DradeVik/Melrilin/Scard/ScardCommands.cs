@@ -191,7 +191,7 @@ namespace DradeVik.Melrilin.Scard
             long headerpos = buffer.Position;
             buffer.WriteByte((byte)(fid >> 8));
             buffer.WriteByte((byte)(fid & 0xFF));
-            buffer.WriteByte((byte)0x00);
+            buffer.WriteByte(0x00);
             long sizepos = buffer.Position;
             buffer.WriteByte(0);
             buffer.WriteByte(0);            // size is updated later
@@ -207,11 +207,11 @@ namespace DradeVik.Melrilin.Scard
                 throw ex;
             }
             //set data lenght
-            long second = buffer.Position;
+            long endpos = buffer.Position;
             buffer.Position = sizepos;
             buffer.WriteByte((byte)(size >> 8));
             buffer.WriteByte((byte)(size & 0xFF));
-            buffer.Position = second;
+            buffer.Position = endpos;
 
             if (!skipsign)
             {
@@ -308,9 +308,8 @@ namespace DradeVik.Melrilin.Scard
             byte[] cmd = { 0x00, 0xB0, 0x00, 0x00, 0x00 };                                      // read EF from current selected directory
             cmd[2] = (byte)(pos >> 8);
             cmd[3] = (byte)(pos & 0xFF);
-            cmd[4] = (byte)size;
-            ScCmdRet ret = server.Cmd(apdu, cmd);
-            return  ret;
+            cmd[4] = size;
+            return server.Cmd(apdu, cmd);
         }
         /// <summary>Write binary data to a single tags file</summary>
         /// <param name="fid">Tag ID of file to write</param>
@@ -369,7 +368,7 @@ namespace DradeVik.Melrilin.Scard
             cmd[1] = 0xD6;
             cmd[2] = (byte)(pos >> 8);
             cmd[3] = (byte)(pos & 0xFF);
-            cmd[4] = (byte)size;
+            cmd[4] = size;
             System.Array.Copy(data, datapos, cmd, 5, size);
             return server.Cmd(apdu, cmd);
         }

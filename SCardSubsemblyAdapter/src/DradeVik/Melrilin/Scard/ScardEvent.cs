@@ -20,7 +20,7 @@ namespace DradeVik.Melrilin.Scard
         }
         public string CardStatusText()
         {
-            if ((int)status <= 160)
+            if (status <= ScStatus.Locked)
                 return String.Format("Status (Device {0}): {1}", device % 255, status);
             return null;
         }
@@ -49,8 +49,8 @@ namespace DradeVik.Melrilin.Scard
                 do
                 {
                     handler = scardevent;
-                    ScardEventHandler prev = (ScardEventHandler)Delegate.Combine((Delegate)handler, (Delegate)value);
-                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, prev, handler);
+                    ScardEventHandler updated = (ScardEventHandler)Delegate.Combine(handler, value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, updated, handler);
                 }
                 while (assumed != handler);   // until exchanged successful
             }
@@ -58,8 +58,8 @@ namespace DradeVik.Melrilin.Scard
                 do
                 {
                     handler = scardevent;
-                    ScardEventHandler prev = (ScardEventHandler)Delegate.Remove((Delegate)handler, (Delegate)value);
-                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, prev, handler);
+                    ScardEventHandler updated = (ScardEventHandler)Delegate.Remove(handler, value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardEventHandler>(ref scardevent, updated, handler);
                 }
                while (assumed != handler);              // until exchanged successful
             }
@@ -71,8 +71,8 @@ namespace DradeVik.Melrilin.Scard
                 do
                 {
                     handler = scardnew;
-                    ScardNewCardEventHandler prev = (ScardNewCardEventHandler)Delegate.Combine((Delegate)handler, (Delegate)value);
-                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, prev, handler);
+                    ScardNewCardEventHandler updated = (ScardNewCardEventHandler)Delegate.Combine(handler, value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, updated, handler);
                 }
                 while (assumed != handler);   // until exchanged successful
             }
@@ -80,8 +80,8 @@ namespace DradeVik.Melrilin.Scard
                 do
                 {
                     handler = scardnew;
-                    ScardNewCardEventHandler prev = (ScardNewCardEventHandler)Delegate.Remove((Delegate)handler, (Delegate)value);
-                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, prev, handler);
+                    ScardNewCardEventHandler updated = (ScardNewCardEventHandler)Delegate.Remove(handler, value);
+                    assumed = System.Threading.Interlocked.CompareExchange<ScardNewCardEventHandler>(ref scardnew, updated, handler);
                 }
                 while (assumed != handler);   // until exchanged successful
             }

@@ -40,7 +40,6 @@ namespace DradeVik.Melrilin.Scard
             CardTerminalManager.Singleton.CardInsertedEvent += new CardTerminalEventHandler(this.InsertedEvent);
             CardTerminalManager.Singleton.CardRemovedEvent  += new CardTerminalEventHandler(this.RemovedEvent);
             StartupCardTerminalManager();
-            int SlotCnt = CardTerminalManager.Singleton.SlotCount;
         }
 
         bool StartupCardTerminalManager()
@@ -267,7 +266,7 @@ namespace DradeVik.Melrilin.Scard
                 log.Debug3(" SCardComand Data: {0}", System.Text.Encoding.Default.GetString(datain));
                 log.Debug3(" SCardComand HexData: {0}", BitConverter.ToString(datain));
             }
-            int bytes = Environment.TickCount;
+            int cmdStart = Environment.TickCount;
             if (_aCard == null)
             {
                 return retval;
@@ -294,7 +293,7 @@ namespace DradeVik.Melrilin.Scard
             if (datalen>0)
                 data.CopyTo(retval.Data, 2);
                 
-            cmdTime = Environment.TickCount - bytes;
+            cmdTime = Environment.TickCount - cmdStart;
             cmdBytes = retval.Data.Length;
             totTime += cmdTime;
             totBytes += cmdBytes;
