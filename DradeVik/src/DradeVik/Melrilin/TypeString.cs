@@ -114,10 +114,10 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 2;
         readonly private ushort val;
         public INTEGER_U16 (IBsBuffer b) {
-            val = (ushort) BsUtil.Load (b,2);
+            val = (ushort) BsUtil.Load (b,SIZE);
         }
         public INTEGER_U16 (IBsBuffer b, ushort reference) {
-            val = (ushort) BsUtil.Check (b,2,reference);
+            val = (ushort) BsUtil.Check (b,SIZE,reference);
         }
 
 
@@ -136,10 +136,10 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 3;
         readonly private System.UInt32 val;
         public INTEGER_U24 (IBsBuffer b) {
-            val = BsUtil.Load (b,3);
+            val = BsUtil.Load (b,SIZE);
         }
         public INTEGER_U24 (IBsBuffer b, UInt32 reference) {
-            val = BsUtil.Check (b,3,reference);
+            val = BsUtil.Check (b,SIZE,reference);
         }
         public string ToCSV() { return val.ToString(); }
         public override string ToString () { 
@@ -154,10 +154,10 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 4;
         readonly private uint val;
         public INTEGER_U32 (IBsBuffer b) {
-            val = BsUtil.Load (b,4);
+            val = BsUtil.Load (b,SIZE);
         }
         public INTEGER_U32 (IBsBuffer b, uint reference) {
-            val = BsUtil.Check (b,4,reference);
+            val = BsUtil.Check (b,SIZE,reference);
         }
         public string ToCSV() { return val.ToString(); }
         public override string ToString () { 
@@ -172,10 +172,10 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 5;
         readonly private ulong val;
         public INTEGER_U40 (IBsBuffer b) {
-            val = BsUtil.Load64 (b,5);
+            val = BsUtil.Load64 (b,SIZE);
         }
         public INTEGER_U40 (IBsBuffer b, ulong reference) {
-            val = BsUtil.Check(b,5,reference);
+            val = BsUtil.Check(b,SIZE,reference);
         }
         public string ToCSV() { return val.ToString(); }
         public override string ToString () { 
@@ -189,10 +189,10 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 8;
         readonly private ulong val;
         public INTEGER_U64 (IBsBuffer b) {
-            val = BsUtil.Load64 (b,8);
+            val = BsUtil.Load64 (b,SIZE);
         }
         public INTEGER_U64 (IBsBuffer b, ulong reference) {
-            val = BsUtil.Check (b,8,reference);
+            val = BsUtil.Check (b,SIZE,reference);
         }
         public int CompareTo(object obj) {
             if (obj is INTEGER_U64) {
@@ -217,7 +217,7 @@ namespace DradeVik.Melrilin {
         readonly private UInt32 val;
         readonly private DateTime time;
         public TimeReal (IBsBuffer b) {
-            val = BsUtil.Load (b,4);
+            val = BsUtil.Load (b,SIZE);
             time = new DateTime (1970 , 1 , 1);
             time = time.AddSeconds ((double)val);
         }
@@ -229,8 +229,8 @@ namespace DradeVik.Melrilin {
 
         public byte[] Native {
             get {
-                byte[] buff = new byte[4];
-                BsUtil.Write (val, buff, 0, 4);
+                byte[] buff = new byte[SIZE];
+                BsUtil.Write (val, buff, 0, SIZE);
                 return buff;
             }
         }
@@ -632,7 +632,7 @@ namespace DradeVik.Melrilin {
         public const int SIZE = 2;
         readonly private ushort val;
         public BCDString_16(IBsBuffer b) {
-            val = (ushort) BsUtil.BCDLoad (b,2);
+            val = (ushort) BsUtil.BCDLoad (b,SIZE);
         }
         public string ToCSV() { return val.ToString(); }
         public override string ToString () { 
